@@ -374,6 +374,8 @@ internal static class Program
     {
         // Same path on every supported Windows - never PATH order, which a tampered PATH could poison.
         var sys = Environment.SystemDirectory;
+        // Off Windows (Mono) there is no system folder: PowerShell 7 from PATH stands in.
+        if (string.IsNullOrEmpty(sys)) return "pwsh";
         return Path.Combine(sys, @"WindowsPowerShell\v1.0\powershell.exe");
     }
 
