@@ -389,14 +389,14 @@ internal static class Program
 
     // Whether the current token lists the Administrators group, which decides between
     // asking for elevation and explaining that an administrator has to finish off.
+    // Claims, not Groups: before elevation UAC leaves the group deny-only, and Groups skips those.
     static bool IsAdministratorsMember()
     {
         try {
             var sid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
             using (var id = WindowsIdentity.GetCurrent())
-                if (id.Groups != null)
-                    foreach (var g in id.Groups)
-                        if (g.Value == sid.Value) return true;
+                foreach (var g in id.Claims)
+                    if (g.Value == sid.Value) return true;
         } catch { }
         return false;
     }
