@@ -51,12 +51,12 @@ internal static class Program
     {
         var code = 0;
         var firstVisit = true;    // the banner belongs to the first screen only
-        string[] elevatedPick = null; // the next run, picked from a follow-up offer
+        string[] followUpPick = null; // the next run, picked from a follow-up offer
         while (true) {
             string[] choice;
             bool confirm = true;    // false for a choice handed over by the elevated copy
             if (pending != null) { choice = pending; pending = null; confirm = false; }
-            else if (elevatedPick != null) { choice = elevatedPick; elevatedPick = null; }
+            else if (followUpPick != null) { choice = followUpPick; followUpPick = null; }
             else {
                 choice = Menu(firstVisit);
                 firstVisit = false;
@@ -91,7 +91,7 @@ internal static class Program
                 Console.WriteLine("  can run this same program again to clear them - what has already gone stays gone.");
             }
 
-            elevatedPick = FollowUp(choice, res);
+            followUpPick = FollowUp(choice, res);
         }
     }
 
