@@ -395,8 +395,8 @@ internal static class Program
         try {
             var sid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
             using (var id = WindowsIdentity.GetCurrent())
-                foreach (var g in id.Claims)
-                    if (g.Value == sid.Value) return true;
+                foreach (var claim in id.Claims)
+                    if (claim.Value == sid.Value) return true;
         } catch { }
         return false;
     }
